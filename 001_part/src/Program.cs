@@ -338,8 +338,8 @@ class Manager : Form
         string encoded; using (var image = DesktopRenderer.Render(template, product)) using (var ms = new MemoryStream()) { image.Save(ms, System.Drawing.Imaging.ImageFormat.Png); encoded = Convert.ToBase64String(ms.ToArray()); }
         var request = (HttpWebRequest)WebRequest.Create("http://localhost:" + c.Port + "/print");
         request.Method = "POST"; request.ContentType = "application/json; charset=utf-8"; request.Headers["Authorization"] = "Bearer " + c.ApiKey; request.Timeout = 30000;
-        // A fresh jobId is sent with each request, and quantity is always 1 for a test label.
-        var payload = Encoding.UTF8.GetBytes(Json.Serialize(new { jobId = Guid.NewGuid().ToString(), printer = c.Printer, mode = c.Mode, widthMm = template.width, heightMm = template.height, quantity = 1, png = encoded }));
+        // A fresh jobId is sent with each request, and copies is always 1 for a test label.
+        var payload = Encoding.UTF8.GetBytes(Json.Serialize(new { jobId = Guid.NewGuid().ToString(), printer = c.Printer, mode = c.Mode, widthMm = template.width, heightMm = template.height, copies = 1, png = encoded }));
         request.ContentLength = payload.Length; using (var stream = request.GetRequestStream()) stream.Write(payload, 0, payload.Length);
         try { using (var response = request.GetResponse()) using (var reader = new StreamReader(response.GetResponseStream())) { var d = Json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(reader.ReadToEnd()); return Convert.ToString(d["message"]); } }
         catch (WebException ex)
