@@ -7,7 +7,8 @@ queue=${1:-EPSON_L3250}
 if ! command -v lpadmin >/dev/null || [ ! -e /usr/share/ppd/cups-pdf/CUPS-PDF_opt.ppd ]; then
   apt-get update -qq && apt-get install -y -qq cups printer-driver-cups-pdf >/dev/null
 fi
-pgrep -x cupsd >/dev/null || cupsd
-for i in 1 2 3 4 5 6 7 8 9 10; do lpstat -r >/dev/null 2>&1 && break; sleep 1; done
+running() { lpstat -r 2>/dev/null | grep -q "is running"; }
+running || cupsd
+for i in 1 2 3 4 5 6 7 8 9 10; do running && break; sleep 1; done
 lpstat -p "$queue" >/dev/null 2>&1 || lpadmin -p "$queue" -E -v cups-pdf:/ -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd
 lpstat -p "$queue"
