@@ -19,7 +19,7 @@ public class DesignerTests
     [TearDown] public void Close()
     {
         if (d != null && !d.IsDisposed) d.Dispose();
-        if (manager != null) { Ui.Get<NotifyIcon>(manager, "tray").Dispose(); Ui.Get<System.Windows.Forms.Timer>(manager, "timer").Dispose(); manager.Dispose(); manager = null; }
+        if (manager != null) { Dispose(manager); manager = null; }
         StopServices();
     }
     LabelDesigner Open(bool managers = false)

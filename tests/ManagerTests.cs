@@ -19,12 +19,7 @@ public class ManagerTests
     [SetUp] public void Fresh() { StopServices(); Clean(); Config(); }
     [TearDown] public void Close()
     {
-        foreach (var form in opened)
-        {
-            Ui.Get<NotifyIcon>(form, "tray").Dispose(); Ui.Get<System.Windows.Forms.Timer>(form, "timer").Dispose();
-            var show = Ui.Get<EventWaitHandle>(form, "showRequest"); if (show != null) show.Dispose();
-            form.Dispose();
-        }
+        foreach (var form in opened) Dispose(form);
         opened.Clear(); StopServices();
     }
     /// <summary>A shown manager; its 5 s status poll is stopped so that it does not overwrite what a job shows.</summary>

@@ -100,5 +100,12 @@ static class Programs
     {
         try { Dictionary<string, object> reply; return Http("GET", "/health", null, out reply, key) == 200; } catch (WebException) { return false; }
     }
+    /// <summary>Disposes a manager made in a test, with the tray icon, timer and show event that only its Çıkış would end.</summary>
+    public static void Dispose(Manager manager)
+    {
+        Ui.Get<NotifyIcon>(manager, "tray").Dispose(); Ui.Get<System.Windows.Forms.Timer>(manager, "timer").Dispose();
+        var show = Ui.Get<EventWaitHandle>(manager, "showRequest"); if (show != null) show.Dispose();
+        manager.Dispose();
+    }
     public static Dictionary<string, string> Jobs() { return Json.Deserialize<Dictionary<string, string>>(System.IO.File.ReadAllText(InFolder("jobs.json"))); }
 }
