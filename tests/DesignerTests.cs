@@ -143,6 +143,9 @@ public class DesignerTests
         Field<CheckBox>("bold").Checked = true; Field<ComboBox>("align").SelectedIndex = 2; Field<CheckBox>("visible").Checked = false;
         var font = Field<ComboBox>("font"); font.SelectedIndex = font.Items.Count - 1;
         Assert.AreEqual(new object[] { 5f, 30f, 30f, 6f, 8f, true, "right", false, font.Items[font.Items.Count - 1] }, new object[] { f.x, f.y, f.width, f.height, f.point, f.bold, f.align, f.visible, f.font });
+        // A field whose font is not installed keeps it.
+        Template.fields[4].font = "Yüklü olmayan font"; Field<ListBox>("fields").SelectedIndex = 4; Field<NumericUpDown>("x").Value = 6;
+        Assert.AreEqual("Yüklü olmayan font", Template.fields[4].font);
         Assert.IsFalse(Field<TextBox>("manual").Enabled);
         int count = Template.fields.Count;
         Ui.Click(d, "Metni sil");

@@ -154,6 +154,10 @@ public class ManagerTests
         Ui.Pump(() => Answers());
         Menu("Çıkış");
         Ui.Pump(() => m.IsDisposed);
+        // Windows ending the session closes it.
+        var ending = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+        Ui.Call(Open(), "OnFormClosing", ending);
+        Assert.IsFalse(ending.Cancel); Assert.IsFalse(Field<NotifyIcon>("tray").Visible);
     }
 
     [Test] public void Hotkey_OpensTheWindowAndTaskbarCreatedRestoresTheTray()

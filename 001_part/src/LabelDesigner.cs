@@ -188,8 +188,8 @@ class LabelDesigner : Form {
     }
     void LoadField() {
         // Any align value other than "left" or "right" shows as centred. A font name missing from
-        // the installed list leaves the combo as it was.
-        updating=true; if(selected!=null){SetNumber(x,selected.x);SetNumber(y,selected.y);SetNumber(fw,selected.width);SetNumber(fh,selected.height);SetNumber(point,selected.point);visible.Checked=selected.visible;bold.Checked=selected.bold;font.SelectedItem=selected.font;align.SelectedIndex=selected.align=="left"?0:selected.align=="right"?2:1;manual.Text=selected.text;}
+        // the installed list leaves the combo empty, so ApplyField keeps the field's own font.
+        updating=true; if(selected!=null){SetNumber(x,selected.x);SetNumber(y,selected.y);SetNumber(fw,selected.width);SetNumber(fh,selected.height);SetNumber(point,selected.point);visible.Checked=selected.visible;bold.Checked=selected.bold;font.SelectedIndex=font.Items.IndexOf(selected.font);align.SelectedIndex=selected.align=="left"?0:selected.align=="right"?2:1;manual.Text=selected.text;}
         manual.Enabled=selected!=null&&selected.key=="text";updating=false;if(manual.Enabled)((ScrollableControl)manual.Parent).ScrollControlIntoView(manual);
     }
     void ApplyField() {

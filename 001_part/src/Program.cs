@@ -47,9 +47,10 @@ class Manager : Form
         {
             taskbarCreated = RegisterWindowMessage("TaskbarCreated");
             // Modifiers 0x4003 are Ctrl+Alt with no-repeat, and 0x45 is the E key. If another
-            // program already owns the combination, the failure is shown in status and the window
-            // stays reachable through the tray.
-            if (!RegisterHotKey(Handle, HotkeyId, 0x4003, 0x45)) status.Text = "Ctrl + Alt + E kullanılıyor. Masaüstü kısayoluyla açabilirsiniz.";
+            // program already owns the combination, the failure is shown in status, where the next
+            // service check waits 5 seconds so that it can be read, and the window stays reachable
+            // through the tray.
+            if (!RegisterHotKey(Handle, HotkeyId, 0x4003, 0x45)) { status.Text = "Ctrl + Alt + E kullanılıyor. Masaüstü kısayoluyla açabilirsiniz."; nextStatus = DateTime.UtcNow.AddSeconds(5); }
         }
     }
     protected override void OnHandleDestroyed(EventArgs e)
@@ -149,8 +150,8 @@ class Manager : Form
             {
                 // Test uses the form values without saving them, so a wrong unsaved port or key
                 // shows up as a failed check.
-                config = Values();
-                status.Text = await Task.Run(() => Health());
+                var values = Values();
+                status.Text = await Task.Run(() => Health(values));
             }
             catch (Exception ex) { Error(ex); }
         });
@@ -188,9 +189,10 @@ class Manager : Form
             catch (Exception ex) { Error(ex); }
         });
         tray.ContextMenuStrip = menu;
-        // Closing the window only hides it so the tray keeps running. Real teardown happens only
-        // after the Çıkış item has stopped the service and set exiting.
-        FormClosing += (s, e) => { if (!exiting) { e.Cancel = true; Hide(); } else { tray.Visible = false; tray.Dispose(); timer.Stop(); if (showRequest != null) showRequest.Dispose(); } };
+        // Closing the window by the user only hides it so the tray keeps running. Real teardown
+        // happens after the Çıkış item has stopped the service and set exiting, or when Windows
+        // ends the session, which also signals the service to stop without waiting for it.
+        FormClosing += (s, e) => { if (!exiting && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; Hide(); } else { if (!exiting) { var stopping = Stop(); } tray.Visible = false; tray.Dispose(); timer.Stop(); if (showRequest != null) showRequest.Dispose(); } };
         timer.Interval = 500;
         timer.Tick += (s, e) =>
         {
@@ -273,7 +275,7 @@ class Manager : Form
                 // Only a process whose executable path matches the one in this folder counts as
                 // the service; a same-named copy elsewhere is ignored. Reading MainModule can
                 // throw, for example on access denied, and such processes are skipped.
-                if (string.Equals(p.MainModule.FileName, Exe, StringComparison.OrdinalIgnoreCase)) return p;
+                if (string.Equals(p.MainModule.FileName, Exe, StringComparison.OrdinalIgnoreCase)) { foreach (var rest in all.Skip(i + 1)) rest.Dispose(); return p; }
             }
             catch
             {
@@ -289,11 +291,11 @@ class Manager : Form
         return Dns.GetHostAddresses(Dns.GetHostName()).Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)).Select(a => a.ToString()).FirstOrDefault() ?? "";
     }
     static string Pairing(ManagerConfig c) { return Json.Serialize(new { app = "solsanix.print.v1", host = c.Host, port = c.Port, printer = c.Printer, key = c.ApiKey, mode = c.Mode, pair = true }); }
-    string Health()
+    string Health(ManagerConfig c)
     {
-        var r = (HttpWebRequest)WebRequest.Create("http://localhost:" + config.Port + "/health");
-        r.Headers["Authorization"] = "Bearer " + config.ApiKey; r.Timeout = 5000;
-        // health is checked on localhost with the saved port and key, regardless of the host
+        var r = (HttpWebRequest)WebRequest.Create("http://localhost:" + c.Port + "/health");
+        r.Headers["Authorization"] = "Bearer " + c.ApiKey; r.Timeout = 5000;
+        // health is checked on localhost with the given port and key, regardless of the host
         // field, because the service runs on this machine.
         using (var response = r.GetResponse()) using (var reader = new StreamReader(response.GetResponseStream())) { var d = Json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(reader.ReadToEnd()); return d.ContainsKey("message") ? Convert.ToString(d["message"]) : "Servis yanıtı alındı."; }
     }
@@ -313,7 +315,7 @@ class Manager : Form
             f.Controls.Add(new PictureBox { Image = image, Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom });
             f.Controls.Add(new Label { Text = "Android → Etiket yazdırma ayarları → QR / Kod ile ayarları al\nBu QR kodu yalnız yetkili cihazlara okutun.", Dock = DockStyle.Bottom, Height = 50, TextAlign = ContentAlignment.MiddleCenter });
             f.FormClosed += (s, e) => image.Dispose();
-            f.ShowDialog(this);
+            using (f) f.ShowDialog(this);
         }
     }
     string PrinterInfo()
