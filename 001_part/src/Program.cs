@@ -192,7 +192,7 @@ class Manager : Form
         // Closing the window by the user only hides it so the tray keeps running. Real teardown
         // happens after the Çıkış item has stopped the service and set exiting, or when Windows
         // ends the session, which also signals the service to stop without waiting for it.
-        FormClosing += (s, e) => { if (!exiting && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; Hide(); } else { if (!exiting) { var stopping = Stop(); } tray.Visible = false; tray.Dispose(); timer.Stop(); if (showRequest != null) showRequest.Dispose(); } };
+        FormClosing += (s, e) => { if (!exiting && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; Hide(); } else { if (!exiting) _ = Stop(); tray.Visible = false; tray.Dispose(); timer.Stop(); if (showRequest != null) showRequest.Dispose(); } };
         timer.Interval = 500;
         timer.Tick += (s, e) =>
         {
