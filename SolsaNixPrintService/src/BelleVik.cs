@@ -21,7 +21,7 @@ static class LabelTests{
    Check(PrintLayout.Mm(actualInk.Bottom)>32,"Alt tarih/stok rasterda var");
    PrintLayout.Label(content.Width,content.Height,actualInk,content,0,0);
    var codeField=t.fields.Find(f=>f.key=="barcode");
-   var codeRect=new Rectangle((int)(codeField.x*7.992126f),(int)(codeField.y*7.992126f),(int)(codeField.width*7.992126f),(int)(codeField.height*7.992126f));
+   var codeRect=new Rectangle((int)(codeField.x*DesktopRenderer.DotsPerMm),(int)(codeField.y*DesktopRenderer.DotsPerMm),(int)(codeField.width*DesktopRenderer.DotsPerMm),(int)(codeField.height*DesktopRenderer.DotsPerMm));
    using(var crop=bitmap.Clone(codeRect,PixelFormat.Format32bppArgb)){
     var reader=new ZXing.BarcodeReader();reader.Options.TryHarder=true;var out0=reader.Decode(crop);Check(out0!=null&&out0.Text==p.barcode,"Code128 çözümleme");
    }

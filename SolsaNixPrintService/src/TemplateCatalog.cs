@@ -42,7 +42,7 @@ public class TemplateCatalog {
   public static string Revision(DesktopTemplate t) { using (var sha = System.Security.Cryptography.SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(Json.Serialize(t)))).Replace("-", "").ToLowerInvariant(); }
 }
 public static class DesktopRenderer {
-  public const float Dpi = 203f, Mm = Dpi/25.4f;
+  public const float Dpi = 203f, DotsPerMm = Dpi/25.4f;
   public static readonly string[] Keys = { "name", "price", "barcode", "code", "date", "vat", "unit", "text" };
   public static bool Finite(float v) { return !Single.IsNaN(v) && !Single.IsInfinity(v); }
   public static string Title(string k) { switch (k) { case "name": return "Stok adı"; case "price": return "Satış fiyatı"; case "barcode": return "Barkod"; case "code": return "Stok kodu"; case "date": return "Fiyat değiştirme tarihi"; case "vat": return "KDV oranı"; case "unit": return "Birim"; default: return "Manuel metin"; } }
@@ -56,9 +56,9 @@ public static class DesktopRenderer {
   public static Bitmap Render(DesktopTemplate t, LabelProduct p) {
     // The pixel size is truncated from millimetres at 8 dots per mm. Example: 80 × 38 mm gives 629
     // × 299 px.
-    t.Validate(); p.Validate(); Bitmap bmp = new Bitmap((int)(t.width * Mm), (int)(t.height * Mm)); bmp.SetResolution(Dpi, Dpi);
+    t.Validate(); p.Validate(); Bitmap bmp = new Bitmap((int)(t.width * DotsPerMm), (int)(t.height * DotsPerMm)); bmp.SetResolution(Dpi, Dpi);
     try { using (var g = Graphics.FromImage(bmp)) { g.Clear(Color.White); g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
-      foreach (var f in t.fields.Where(x => x.visible)) { string txt = Value(f, t, p); RectangleF r = new RectangleF(f.x * Mm, f.y * Mm, f.width * Mm, f.height * Mm);
+      foreach (var f in t.fields.Where(x => x.visible)) { string txt = Value(f, t, p); RectangleF r = new RectangleF(f.x * DotsPerMm, f.y * DotsPerMm, f.width * DotsPerMm, f.height * DotsPerMm);
         // The point size is converted to pixels at 203 dpi. Example: 10 pt gives 10 × 203 / 72 ≈
         // 28.2 px.
         using (var font = new Font(f.font, f.point * Dpi / 72f, f.bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel))
