@@ -54,8 +54,8 @@ public static class DesktopRenderer {
       case "date": DateTime d; string q = DateTime.TryParseExact(p.date, new[] { "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm:ss.FFFFFFF", "dd.MM.yyyy HH:mm:ss", "dd.MM.yyyy" }, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out d) ? d.ToString(t.showTime ? "dd.MM.yyyy HH:mm:ss" : "dd.MM.yyyy") : p.date; return "Fiyat: " + q; default: return f.text; }
   }
   public static Bitmap Render(DesktopTemplate t, LabelProduct p) {
-    // The pixel size is truncated from millimetres at 8 dots per mm. Example: 80 × 38 mm gives 629
-    // × 299 px.
+    // The pixel size is truncated from millimetres at DotsPerMm (about 8 dots per mm). Example:
+    // 80 × 38 mm gives 639 × 303 px.
     t.Validate(); p.Validate(); Bitmap bmp = new Bitmap((int)(t.width * DotsPerMm), (int)(t.height * DotsPerMm)); bmp.SetResolution(Dpi, Dpi);
     try { using (var g = Graphics.FromImage(bmp)) { g.Clear(Color.White); g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
       foreach (var f in t.fields.Where(x => x.visible)) { string txt = Value(f, t, p); RectangleF r = new RectangleF(f.x * DotsPerMm, f.y * DotsPerMm, f.width * DotsPerMm, f.height * DotsPerMm);
