@@ -8,8 +8,8 @@ static class LabelTests{
   RectangleF ink=new RectangleF(PrintLayout.Units(3),PrintLayout.Units(2),PrintLayout.Units(72),PrintLayout.Units(34));
   float mm=PrintLayout.Units(1f);
   area=PrintLayout.Area(content,new RectangleF(mm,mm,content.Width-2f*mm,content.Height-2f*mm),null,mm,mm);
-  RectangleF area2=PrintLayout.Label(content.Width,content.Height,ink,area,mm,mm);
-  Check(Math.Abs(area2.Y+mm)<.001f&&Math.Abs(area2.X+mm)<.001f,"Fiziksel kenar payı konum düzeltmesi");
+  RectangleF label=PrintLayout.Label(content.Width,content.Height,ink,area,mm,mm);
+  Check(Math.Abs(label.Y+mm)<.001f&&Math.Abs(label.X+mm)<.001f,"Fiziksel kenar payı konum düzeltmesi");
   bool rejects=false;try{PrintLayout.Label(content.Width,content.Height,ink,new RectangleF(0,0,content.Width,PrintLayout.Units(27)),0,0);}catch{rejects=true;}
   Check(rejects,"Barkod/tarih kesilmesi reddi");
   RectangleF clipped=PrintLayout.Area(content,content,new RectangleF(0,0,content.Width,PrintLayout.Units(26)),0,0);
@@ -23,7 +23,7 @@ static class LabelTests{
    var codeField=t.fields.Find(f=>f.key=="barcode");
    var codeRect=new Rectangle((int)(codeField.x*DesktopRenderer.DotsPerMm),(int)(codeField.y*DesktopRenderer.DotsPerMm),(int)(codeField.width*DesktopRenderer.DotsPerMm),(int)(codeField.height*DesktopRenderer.DotsPerMm));
    using(var crop=bitmap.Clone(codeRect,PixelFormat.Format32bppArgb)){
-    var reader=new ZXing.BarcodeReader();reader.Options.TryHarder=true;var out0=reader.Decode(crop);Check(out0!=null&&out0.Text==p.barcode,"Code128 çözümleme");
+    var reader=new ZXing.BarcodeReader();reader.Options.TryHarder=true;var decoded=reader.Decode(crop);Check(decoded!=null&&decoded.Text==p.barcode,"Code128 çözümleme");
    }
    bitmap.Save(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"desktop-label-test.png"));
   }
@@ -42,7 +42,7 @@ static class LabelTests{
   string firstRevision=TemplateCatalog.Revision(t);
   t.fields[7].text="YENİ MARKET";Check(firstRevision!=TemplateCatalog.Revision(t),"Tasarım sürümü");
   t.fields[7].x=100;bool rejected=false;try{t.Validate();}catch{rejected=true;}Check(rejected,"Sınır dışı alan");
-  DesktopTemplate tooNarrow=DesktopTemplate.Default();tooNarrow.width=float.NaN;rejected=false;try{tooNarrow.Validate();}catch{rejected=true;}Check(rejected,"NaN ölçü");
+  DesktopTemplate notFinite=DesktopTemplate.Default();notFinite.width=float.NaN;rejected=false;try{notFinite.Validate();}catch{rejected=true;}Check(rejected,"NaN ölçü");
   LabelProduct unsafeValue=LabelProduct.Example();unsafeValue.name=new string('W',200);rejected=false;
   try{using(var unsafeRender=DesktopRenderer.Render(DesktopTemplate.Default(),unsafeValue)){}}catch{rejected=true;}
   Check(rejected,"Metin taşma");
@@ -175,7 +175,7 @@ sealed class Program
       if(ctx.Request.HttpMethod=="GET"&&ctx.Request.Url.AbsolutePath=="/health")
        {var printerSettings=new PrinterSettings{PrinterName=c.Printer};Reply(ctx,printerSettings.IsValid?200:422,printerSettings.IsValid?(object)new{message="Servis hazır · "+c.Printer,version="0.13.1",capabilities=new[]{"product-v1","templates","preview"}}:new{error="Windows yazıcı adı bulunamadı: "+c.Printer});continue;}
       if(ctx.Request.HttpMethod=="GET"&&ctx.Request.Url.AbsolutePath=="/templates")
-      {var library=TemplateCatalog.Load();var serviceTemplates=new List<object>();foreach(var item2 in library.templates)serviceTemplates.Add(new{id=item2.id,name=item2.name,width=item2.width,height=item2.height,revision=TemplateCatalog.Revision(item2)});Reply(ctx,200,new{defaultId=library.defaultId,templates=serviceTemplates});continue;}
+      {var library=TemplateCatalog.Load();var serviceTemplates=new List<object>();foreach(var template in library.templates)serviceTemplates.Add(new{id=template.id,name=template.name,width=template.width,height=template.height,revision=TemplateCatalog.Revision(template)});Reply(ctx,200,new{defaultId=library.defaultId,templates=serviceTemplates});continue;}
       if(ctx.Request.HttpMethod!="POST"||(ctx.Request.Url.AbsolutePath!="/print"&&ctx.Request.Url.AbsolutePath!="/preview")){Reply(ctx,404,new{error="İşlem bulunamadı."});continue;}
       if(ctx.Request.ContentLength64<0||ctx.Request.ContentLength64>4000000){Reply(ctx,413,new{error="İstek boyutu geçersiz."});continue;}
       string text;using(StreamReader reader=new StreamReader(ctx.Request.InputStream,Encoding.UTF8))text=reader.ReadToEnd();
