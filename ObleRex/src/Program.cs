@@ -93,7 +93,7 @@ class Manager : Form
         BackColor = Color.FromArgb(241, 245, 249);
         // On first run a random 32-hex-character key is generated; later runs keep the key from
         // config.json.
-        config = File.Exists(FileName) ? Json.Deserialize<ManagerConfig>(File.ReadAllText(FileName)) : new ManagerConfig { ApiKey = Guid.NewGuid().ToString("N") };
+        config = File.Exists(ConfigFile) ? Json.Deserialize<ManagerConfig>(File.ReadAllText(ConfigFile)) : new ManagerConfig { ApiKey = Guid.NewGuid().ToString("N") };
         // An empty host is filled with the first non-loopback IPv4 address of this machine, or ""
         // if there is none.
         if (string.IsNullOrWhiteSpace(config.Host)) config.Host = GuessHost();
@@ -132,7 +132,7 @@ class Manager : Form
                 await Stop();
                 // Writing the file, updating the Run entry and restarting happen in this order
                 // because Start() reads its settings from config.json.
-                config = newConfig; File.WriteAllText(FileName, Json.Serialize(config)); SetAuto(automatic.Checked); Start();
+                config = newConfig; File.WriteAllText(ConfigFile, Json.Serialize(config)); SetAuto(automatic.Checked); Start();
                 status.Text = "Kaydedildi. Port değiştiyse Ağ iznini kur düğmesini kullanın.";
             }
             catch (Exception ex) { Error(ex); }
@@ -228,8 +228,8 @@ class Manager : Form
         using (var p = Service()) if (p != null) { status.Text = "Servis zaten çalışıyor."; return; }
         // On first start with no saved file, the current form values are persisted so the service
         // has a config to read. Values() throws if the input is invalid.
-        if (!File.Exists(FileName)) File.WriteAllText(FileName, Json.Serialize(Values()));
-        var process = Process.Start(new ProcessStartInfo(Exe) {
+        if (!File.Exists(ConfigFile)) File.WriteAllText(ConfigFile, Json.Serialize(Values()));
+        var process = Process.Start(new ProcessStartInfo(ServiceExe) {
             WorkingDirectory = Folder, UseShellExecute = false, CreateNoWindow = true,
             RedirectStandardOutput = true, RedirectStandardError = true });
         // Output is read asynchronously and appended line by line; a null Data marks end of
@@ -255,8 +255,8 @@ class Manager : Form
             if (!stopped) throw new Exception("Baskı işlemi devam ediyor olabilir. Biraz bekleyip tekrar deneyin; zorla kapatılmadı.");
         }
     }
-    static string FileName { get { return Path.Combine(Folder, "config.json"); } }
-    static string Exe { get { return Path.Combine(Folder, "SolsaNixPrintService.exe"); } }
+    static string ConfigFile { get { return Path.Combine(Folder, "config.json"); } }
+    static string ServiceExe { get { return Path.Combine(Folder, "SolsaNixPrintService.exe"); } }
     static string ManagerExe { get { return Path.Combine(Folder, "ObleRex.exe"); } }
     static bool AutoStart { get { using (var k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) return k != null && k.GetValue("ObleRex") != null; } }
     /// <summary>
@@ -275,7 +275,7 @@ class Manager : Form
                 // Only a process whose executable path matches the one in this folder counts as
                 // the service; a same-named copy elsewhere is ignored. Reading MainModule can
                 // throw, for example on access denied, and such processes are skipped.
-                if (string.Equals(p.MainModule.FileName, Exe, StringComparison.OrdinalIgnoreCase)) { foreach (var rest in all.Skip(i + 1)) rest.Dispose(); return p; }
+                if (string.Equals(p.MainModule.FileName, ServiceExe, StringComparison.OrdinalIgnoreCase)) { foreach (var rest in all.Skip(i + 1)) rest.Dispose(); return p; }
             }
             catch
             {
@@ -304,7 +304,7 @@ class Manager : Form
         // The QR carries whatever is typed in the form, so it is refused unless those values
         // serialize exactly like the saved config.json. Otherwise a terminal could be paired with
         // a host, port or key the running service does not use.
-        if (!File.Exists(FileName) || Json.Serialize(c) != Json.Serialize(Json.Deserialize<ManagerConfig>(File.ReadAllText(FileName)))) throw new Exception("QR koddan önce ayarları Kaydet düğmesiyle kaydedin.");
+        if (!File.Exists(ConfigFile) || Json.Serialize(c) != Json.Serialize(Json.Deserialize<ManagerConfig>(File.ReadAllText(ConfigFile)))) throw new Exception("QR koddan önce ayarları Kaydet düğmesiyle kaydedin.");
         string payload = Pairing(c);
         using (var generator = new QRCodeGenerator())
         using (var data = generator.CreateQrCode(payload, QRCodeGenerator.ECCLevel.M))
@@ -322,7 +322,7 @@ class Manager : Form
     {
         // The designer reports on the saved printer rather than the one in the form, because the
         // service prints with the saved one.
-        if (!File.Exists(FileName)) throw new Exception("Önce servis ayarlarını kaydedin."); var c = Json.Deserialize<ManagerConfig>(File.ReadAllText(FileName));
+        if (!File.Exists(ConfigFile)) throw new Exception("Önce servis ayarlarını kaydedin."); var c = Json.Deserialize<ManagerConfig>(File.ReadAllText(ConfigFile));
         using (var d = new PrintDocument())
         {
             d.PrinterSettings.PrinterName = c.Printer; if (!d.PrinterSettings.IsValid) throw new Exception("Windows yazıcı bulunamadı.");
@@ -333,8 +333,8 @@ class Manager : Form
     }
     string TestLabel(DesktopTemplate template, LabelProduct product)
     {
-        if (!File.Exists(FileName)) throw new Exception("Önce servis ayarlarını kaydedin ve servisi başlatın.");
-        var c = Json.Deserialize<ManagerConfig>(File.ReadAllText(FileName));
+        if (!File.Exists(ConfigFile)) throw new Exception("Önce servis ayarlarını kaydedin ve servisi başlatın.");
+        var c = Json.Deserialize<ManagerConfig>(File.ReadAllText(ConfigFile));
         // The label is rendered locally and sent as base64 PNG, so the service prints exactly this
         // image at template.width × template.height mm.
         string encoded; using (var image = DesktopRenderer.Render(template, product)) using (var ms = new MemoryStream()) { image.Save(ms, System.Drawing.Imaging.ImageFormat.Png); encoded = Convert.ToBase64String(ms.ToArray()); }
