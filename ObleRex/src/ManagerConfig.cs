@@ -1,13 +1,3 @@
-using System.Drawing.Drawing2D;
-using System.Drawing.Printing;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using Microsoft.Win32;
-using QRCoder;
-using ZXing;
-using ZXing.Common;
-
 /// <summary>
 /// Settings for the print service, with defaults used when a field is not set.
 /// </summary>

@@ -14,8 +14,6 @@ using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
 using QRCoder;
-using ZXing;
-using ZXing.Common;
 
 class Manager : Form
 {

@@ -1,4 +1,4 @@
-using System;using System.Collections.Generic;using System.Globalization;using System.Drawing;using System.Drawing.Imaging;using System.Drawing.Printing;using System.Drawing.Text;using System.IO;using System.Linq;using System.Net;using System.Security.Cryptography;using System.Text;using System.Threading;using System.Web.Script.Serialization;
+using System;using System.Collections.Generic;using System.Drawing;using System.Drawing.Imaging;using System.Drawing.Printing;using System.IO;using System.Net;using System.Security.Cryptography;using System.Text;using System.Threading;using System.Web.Script.Serialization;
 
 static class LabelTests{
  static void Check(bool value,string message){if(!value)throw new Exception("Etiket testi: "+message);}

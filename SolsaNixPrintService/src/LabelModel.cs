@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Design;
 using System.Globalization;
 using System.Linq;
-using System.Web.Script.Serialization;
 
 public class LabelProduct
 {
