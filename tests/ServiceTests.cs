@@ -117,13 +117,15 @@ public class ServiceTests
     [Test] public void Stop_TheManagersSignalEndsTheService()
     {
         // In this process, since named events do not cross processes under Mono. A missing printer answers 422.
+        // While Mono's listener starts, it can answer before the service's prefix is in place, with a body
+        // that is not JSON; that counts as not ready yet.
         Config(Port + 1, "YOK");
         var thread = new Thread(() => typeof(service::Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { new string[0] }));
         thread.Start();
         try
         {
             Dictionary<string, object> reply = null; int status = 0;
-            Ui.Pump(() => { try { status = Http("GET", "/health", null, out reply, port: Port + 1); return true; } catch (System.Net.WebException) { return false; } });
+            Ui.Pump(() => { try { status = Http("GET", "/health", null, out reply, port: Port + 1); return true; } catch (Exception e) when (e is System.Net.WebException || e is ArgumentException) { return false; } });
             Assert.AreEqual(422, status);
             Assert.IsTrue(reply.ContainsKey("error"));
             using (var signal = EventWaitHandle.OpenExisting(ControlSignal.Name)) signal.Set();
